@@ -15,6 +15,8 @@ namespace RenleRen
         private readonly string home = Path.Combine(Path.GetTempPath(), "renleren-test-" + Guid.NewGuid().ToString("N"));
         private string Roaming { get { return Path.Combine(home, "config"); } }
         private string Local { get { return Path.Combine(home, "data"); } }
+        private string Source { get { return Path.Combine(home, "source"); } }
+        private string Target { get { return Path.Combine(home, "target"); } }
 
         public UpdaterTests()
         {
@@ -73,23 +75,21 @@ namespace RenleRen
         [Fact]
         public void InstallsAStagedUpdate()
         {
-            string source = Path.Combine(home, "source");
-            string target = Path.Combine(home, "target");
-            Write(Path.Combine(source, "app.dll"), "new app");
-            Write(Path.Combine(source, "lib", "core.dll"), "core");
-            Write(Path.Combine(source, ".ready_source"), "");
-            Write(Path.Combine(target, "app.dll"), "old app");
-            Write(Path.Combine(target, "user.cfg"), "settings");
-            Write(Path.Combine(target, ".ready_old"), "");
+            Write(Path.Combine(Source, "app.dll"), "new app");
+            Write(Path.Combine(Source, "lib", "core.dll"), "core");
+            Write(Path.Combine(Source, ".ready_source"), "");
+            Write(Path.Combine(Target, "app.dll"), "old app");
+            Write(Path.Combine(Target, "user.cfg"), "settings");
+            Write(Path.Combine(Target, ".ready_old"), "");
             string marker = Path.Combine(home, "relaunched");
             string relaunch = WriteMarkerScript(Path.Combine(home, "app.sh"), marker);
 
-            Assert.Equal(0, RunUpdater("--source", source, "--target", target, "--relaunch", relaunch));
+            Assert.Equal(0, RunUpdater("--source", Source, "--target", Target, "--relaunch", relaunch));
 
-            Assert.Equal("new app", File.ReadAllText(Path.Combine(target, "app.dll")));
-            Assert.Equal("core", File.ReadAllText(Path.Combine(target, "lib", "core.dll")));
-            Assert.Equal("settings", File.ReadAllText(Path.Combine(target, "user.cfg")));
-            Assert.Empty(Directory.GetFiles(target, ".ready_*"));
+            Assert.Equal("new app", File.ReadAllText(Path.Combine(Target, "app.dll")));
+            Assert.Equal("core", File.ReadAllText(Path.Combine(Target, "lib", "core.dll")));
+            Assert.Equal("settings", File.ReadAllText(Path.Combine(Target, "user.cfg")));
+            Assert.Empty(Directory.GetFiles(Target, ".ready_*"));
             string rollback = Path.Combine(Roaming, "RenleRen", "Updates", "rollback");
             Assert.Equal("old app", File.ReadAllText(Path.Combine(rollback, "app.dll")));
             Assert.Equal("settings", File.ReadAllText(Path.Combine(rollback, "user.cfg")));
@@ -99,20 +99,17 @@ namespace RenleRen
         [Fact]
         public void RefusesAMissingSourceOrTarget()
         {
-            string source = Path.Combine(home, "source");
-            string target = Path.Combine(home, "target");
-            Assert.Equal(1, RunUpdater("--source", source, "--target", target));
-            Assert.False(Directory.Exists(target));
+            Assert.Equal(1, RunUpdater("--source", Source, "--target", Target));
+            Assert.False(Directory.Exists(Target));
 
-            Directory.CreateDirectory(source);
-            Assert.Equal(1, RunUpdater("--source", source, "--target"));
+            Directory.CreateDirectory(Source);
+            Assert.Equal(1, RunUpdater("--source", Source, "--target"));
         }
 
         [Fact]
         public void ClosesTheCallerAndRunningCopies()
         {
-            string source = Path.Combine(home, "source");
-            Write(Path.Combine(source, "app.dll"), "new app");
+            Write(Path.Combine(Source, "app.dll"), "new app");
             string copy = Path.Combine(home, "RenleRen_Core");
             File.Copy("/bin/sleep", copy);
             Process.Start("chmod", "+x '" + copy + "'").WaitForExit();
@@ -120,7 +117,7 @@ namespace RenleRen
             using (Process caller = Process.Start("sleep", "60"))
             using (Process running = Process.Start(copy, "60"))
             {
-                Assert.Equal(0, RunUpdater("--source", source, "--target", Path.Combine(home, "target"),
+                Assert.Equal(0, RunUpdater("--source", Source, "--target", Target,
                     "--wait-pid", caller.Id.ToString()));
                 Assert.True(caller.WaitForExit(5000), "the --wait-pid process is still running");
                 Assert.True(running.WaitForExit(5000), "RenleRen_Core is still running");
@@ -130,17 +127,15 @@ namespace RenleRen
         [Fact]
         public void RollsBackAFailedCopyAndShowsTheError()
         {
-            string source = Path.Combine(home, "source");
-            string target = Path.Combine(home, "target");
-            Write(Path.Combine(source, "app.dll"), "new app");
+            Write(Path.Combine(Source, "app.dll"), "new app");
             // A source folder whose name the target holds as a plain file cannot be copied.
-            Write(Path.Combine(source, "plugins", "a.dll"), "plugin");
-            Write(Path.Combine(target, "app.dll"), "old app");
-            Write(Path.Combine(target, "plugins"), "plain file");
+            Write(Path.Combine(Source, "plugins", "a.dll"), "plugin");
+            Write(Path.Combine(Target, "app.dll"), "old app");
+            Write(Path.Combine(Target, "plugins"), "plain file");
 
-            using (Process updater = StartUpdater("--source", source, "--target", target))
+            using (Process updater = StartUpdater("--source", Source, "--target", Target))
             {
-                var search = new ProcessStartInfo("xdotool", "search --sync --name \"RenleRen Updater\"");
+                var search = new ProcessStartInfo("timeout", "30 xdotool search --sync --name \"RenleRen Updater\"");
                 search.UseShellExecute = false;
                 search.RedirectStandardOutput = true;
                 string window;
@@ -150,8 +145,8 @@ namespace RenleRen
                     xdotool.WaitForExit();
                 }
                 Assert.False(string.IsNullOrEmpty(window), "no error box was shown");
-                Assert.Equal("old app", File.ReadAllText(Path.Combine(target, "app.dll")));
-                Assert.Equal("plain file", File.ReadAllText(Path.Combine(target, "plugins")));
+                Assert.Equal("old app", File.ReadAllText(Path.Combine(Target, "app.dll")));
+                Assert.Equal("plain file", File.ReadAllText(Path.Combine(Target, "plugins")));
 
                 Process.Start("xdotool", "windowfocus --sync " + window + " key Return").WaitForExit();
                 Assert.True(updater.WaitForExit(30000), "updater did not exit after OK");
