@@ -124,6 +124,38 @@ namespace RenleRen
             }
         }
 
+        private static string Output(string command, string arguments)
+        {
+            var psi = new ProcessStartInfo(command, arguments);
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            psi.RedirectStandardError = true;
+            using (Process p = Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+
+        /// <summary>Waits for the error box, copies its text with Ctrl+C, presses OK and returns the text.</summary>
+        private static string AnswerErrorBox(Process updater)
+        {
+            string window = Output("timeout", "30 xdotool search --sync --name \"RenleRen Updater\"").Trim();
+            Assert.False(string.IsNullOrEmpty(window), "no error box was shown");
+            string text = "";
+            Assert.True(Eventually(() =>
+            {
+                Process.Start("xdotool", "windowfocus --sync " + window + " key ctrl+c").WaitForExit();
+                text = Output("timeout", "5 xclip -o -selection clipboard");
+                return text.Contains("update failed");
+            }), "the error box text could not be read");
+            Process.Start("xdotool", "windowfocus --sync " + window + " key Return").WaitForExit();
+            Assert.True(updater.WaitForExit(30000), "updater did not exit after OK");
+            Assert.Equal(2, updater.ExitCode);
+            return text;
+        }
+
         [Fact]
         public void RollsBackAFailedCopyAndShowsTheError()
         {
@@ -134,24 +166,16 @@ namespace RenleRen
             Write(Path.Combine(Target, "plugins"), "plain file");
 
             using (Process updater = StartUpdater("--source", Source, "--target", Target))
-            {
-                var search = new ProcessStartInfo("timeout", "30 xdotool search --sync --name \"RenleRen Updater\"");
-                search.UseShellExecute = false;
-                search.RedirectStandardOutput = true;
-                string window;
-                using (Process xdotool = Process.Start(search))
-                {
-                    window = xdotool.StandardOutput.ReadLine();
-                    xdotool.WaitForExit();
-                }
-                Assert.False(string.IsNullOrEmpty(window), "no error box was shown");
-                Assert.Equal("old app", File.ReadAllText(Path.Combine(Target, "app.dll")));
-                Assert.Equal("plain file", File.ReadAllText(Path.Combine(Target, "plugins")));
+                Assert.Contains("update failed and was rolled back", AnswerErrorBox(updater));
+            Assert.Equal("old app", File.ReadAllText(Path.Combine(Target, "app.dll")));
+            Assert.Equal("plain file", File.ReadAllText(Path.Combine(Target, "plugins")));
 
-                Process.Start("xdotool", "windowfocus --sync " + window + " key Return").WaitForExit();
-                Assert.True(updater.WaitForExit(30000), "updater did not exit after OK");
-                Assert.Equal(2, updater.ExitCode);
-            }
+            // With no rollback copy (a plain file stands where its folder goes), the box says so.
+            Directory.Delete(Path.Combine(Roaming, "RenleRen", "Updates"), true);
+            Write(Path.Combine(Roaming, "RenleRen", "Updates"), "plain file");
+            using (Process updater = StartUpdater("--source", Source, "--target", Target))
+                Assert.Contains("update failed and could not be rolled back", AnswerErrorBox(updater));
+            Assert.Equal("new app", File.ReadAllText(Path.Combine(Target, "app.dll")));
         }
 
         [Fact]

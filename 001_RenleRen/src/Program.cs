@@ -122,16 +122,20 @@ namespace RenleRen
             }
             catch (Exception ex)
             {
+                string outcome = "could not be rolled back (no rollback copy)";
                 try
                 {
                     string rollback = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                         "RenleRen", "Updates", "rollback");
                     if (Directory.Exists(rollback))
+                    {
                         CopyDirectoryWithRetry(rollback, target);
+                        outcome = "was rolled back";
+                    }
                 }
-                catch { }
+                catch (Exception restoreError) { outcome = "could not be rolled back (" + restoreError.Message + ")"; }
 
-                MessageBox.Show("RenleRen update failed and was rolled back:\n" + ex.Message,
+                MessageBox.Show("RenleRen update failed and " + outcome + ":\n" + ex.Message,
                     "RenleRen Updater", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 2;
             }
