@@ -63,17 +63,17 @@ namespace RenleRen
                 catch { /* already exited */ }
             }
 
-            string[] stubNames = new string[]
+            string[] processNames = new string[]
             {
                 "RenleRen_Core", "RenleRenGateway", "RenleRen", "RenleRen Pro V4",
                 "ChartingView_Core", "ChartingViewGateway", "ChartingView", "ChartingView Pro V4",
                 "ChartingView Pro V3"
             };
-            foreach (string stub in stubNames)
+            foreach (string processName in processNames)
             {
                 try
                 {
-                    foreach (var p in Process.GetProcessesByName(stub))
+                    foreach (var p in Process.GetProcessesByName(processName))
                     {
                         try
                         {
@@ -226,17 +226,17 @@ namespace RenleRen
         {
             Thread.Sleep(450);
 
-            string[] stubNames = new string[]
+            string[] processNames = new string[]
             {
                 "RenleRen_Core", "RenleRenGateway", "RenleRen", "RenleRen Pro V4",
                 "ChartingView_Core", "ChartingViewGateway", "ChartingView", "ChartingView Pro V4",
                 "ChartingView Pro V3"
             };
-            foreach (string stub in stubNames)
+            foreach (string processName in processNames)
             {
                 try
                 {
-                    foreach (var p in Process.GetProcessesByName(stub))
+                    foreach (var p in Process.GetProcessesByName(processName))
                     {
                         try
                         {
