@@ -25,11 +25,10 @@ namespace RenleRen
         public bool KillSwitchActive = false;
         public string KillSwitchTarget = "none";
         public List<string> KillSwitchTargetHids = new List<string>();
-        public string KillSwitchMessage = "This version is no longer available, Please Download a new version from website or contact to support team.";
+        public string KillSwitchMessage = DefaultKillMessage;
         public long KillSwitchIssuedAt = 0;
         /// <summary>
-        /// Holds the same text as the KillSwitchMessage default, so a change to one should be made
-        /// to both.
+        /// The KillSwitchMessage default.
         /// </summary>
         public const string DefaultKillMessage = "This version is no longer available, Please Download a new version from website or contact to support team.";
     }
